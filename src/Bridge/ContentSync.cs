@@ -44,7 +44,7 @@ public static class ContentSync
         return list;
     }
 
-    public static async Task<(bool ok, string error, List<CarState> cars)> Status(string acRoot)
+    public static async Task<(bool AmOk, string AmMessage, List<CarState> Cars)> Status(string acRoot)
     {
         try
         {
@@ -72,7 +72,7 @@ public static class ContentSync
     /// Order: download to temp, verify the hash, move the old folder aside, extract, write the
     /// marker, then remove the old folder. Progress runs from 2 to 100.
     /// </summary>
-    public static async Task<(bool ok, string message)> Install(string acRoot, string carId, Action<int, string> progress)
+    public static async Task<(bool Ok, string Message)> Install(string acRoot, string carId, Action<int, string> progress)
     {
         try
         {
