@@ -15,7 +15,8 @@ namespace CalsaVia.Bridge;
 /// </summary>
 public static class ContentSync
 {
-    const string Base = "https://launcher.example/static/launcher/";
+    // CALSAVIA_CONTENT_URL points the launcher's content at another server (with a trailing slash).
+    static string Base => Environment.GetEnvironmentVariable("CALSAVIA_CONTENT_URL") ?? "https://launcher.example/static/launcher/";
     /// <summary>
     /// One shared client for manifest and pack downloads. The 20-minute timeout covers a whole
     /// large pack download, not just the headers.

@@ -51,7 +51,9 @@ public static class Servers
 
     public static async Task<List<Live>> ProbeAll()
     {
-        var tasks = Known.Select(Probe).ToArray();
+        // CALSAVIA_SERVER_HOST replaces the Known address, so the rows (and a join from them) target it too.
+        var host = Environment.GetEnvironmentVariable("CALSAVIA_SERVER_HOST");
+        var tasks = Known.Select(e => Probe(e with { Ip = host ?? e.Ip })).ToArray();
         await Task.WhenAll(tasks);
         // Result is read only after WhenAll, so it never blocks. Failed servers are null and
         // dropped. OrderByDescending is stable, so servers with equal player counts keep their
