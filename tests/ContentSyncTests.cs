@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using CalsaVia.Bridge;
@@ -25,10 +24,11 @@ public class ContentSyncTests : IDisposable
         var zip = Path.Combine(Support.NewDir(), "pack.zip");
         ZipFile.CreateFromDirectory(pack, zip);
         var zipBytes = File.ReadAllBytes(zip);
-        Offer("ixvaza_s13", zipBytes, Hash(zipBytes));
-        Offer("ixvaza_bad", zipBytes, Hash(Encoding.UTF8.GetBytes("other")));
+        Offer("ixvaza_s13", zipBytes, Support.Hash(zipBytes));
+        Offer("ixvaza_bad", zipBytes, Support.Hash(Encoding.UTF8.GetBytes("other")));
         var noZip = Encoding.UTF8.GetBytes("not a zip");
-        Offer("ixvaza_nozip", noZip, Hash(noZip));
+        Offer("ixvaza_nozip", noZip, Support.Hash(noZip));
+        _files["/manifest.json"] = JsonSerializer.SerializeToUtf8Bytes(new { cars = _cars });
     }
 
     public void Dispose()
@@ -37,16 +37,13 @@ public class ContentSyncTests : IDisposable
         Environment.SetEnvironmentVariable("CALSAVIA_CONTENT_URL", null);
     }
 
-    static string Hash(byte[] b) => Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
-
     void Offer(string id, byte[] zip, string sha)
     {
         _files["/cars/" + id + ".zip"] = zip;
         _cars.Add(new { id, zip = id + ".zip", sha256 = sha, zipBytes = zip.LongLength, files = 2 });
-        _files["/manifest.json"] = JsonSerializer.SerializeToUtf8Bytes(new { cars = _cars });
     }
 
-    string Sha(string id) => Hash(_files["/cars/" + id + ".zip"]);
+    string Sha(string id) => Support.Hash(_files["/cars/" + id + ".zip"]);
 
     [Fact]
     public async Task StatusComparesFoldersWithTheManifest()

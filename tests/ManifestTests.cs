@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using CalsaVia.Bridge;
@@ -22,7 +21,7 @@ public class ManifestTests
         var entry = cars[1].GetProperty("Entries")[0];
         var body = Encoding.UTF8.GetBytes("[INFO]\nNAME=ixvaza_s13");
         Assert.Equal("data/car.ini", entry.GetProperty("Path").GetString());
-        Assert.Equal(Convert.ToHexString(SHA256.HashData(body)).ToLowerInvariant(), entry.GetProperty("Sha256").GetString());
+        Assert.Equal(Support.Hash(body), entry.GetProperty("Sha256").GetString());
         Assert.Equal(body.Length, entry.GetProperty("Size").GetInt64());
     }
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using Xunit;
 
 // The tests share the settings file and the environment variables, so they run one at a time.
@@ -43,6 +44,9 @@ static class Support
         }
         return ac;
     }
+
+    // Lowercase hex SHA-256, as the manifests hold it.
+    public static string Hash(byte[] b) => Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
 
     public static void Write(string root, string rel, string text)
     {
