@@ -75,6 +75,8 @@ public static class ContentSync
     /// </summary>
     public static async Task<(bool Ok, string Message)> Install(string acRoot, string carId, Action<int, string> progress)
     {
+        // Set once the download starts, so a later failure deletes the file it wrote.
+        string? tmp = null;
         try
         {
             var manifest = await FetchManifest();
@@ -88,7 +90,7 @@ public static class ContentSync
                 return (false, $"Not enough disk space - need ~{(car.ZipBytes * 3) / 1048576} MB free on {Path.GetPathRoot(acRoot)}");
 
             progress(2, "downloading");
-            var tmp = Path.Combine(Path.GetTempPath(), car.Zip);
+            tmp = Path.Combine(Path.GetTempPath(), car.Zip);
             using (var resp = await Http.GetAsync(Base + "cars/" + car.Zip, HttpCompletionOption.ResponseHeadersRead))
             {
                 resp.EnsureSuccessStatusCode();
@@ -155,7 +157,7 @@ public static class ContentSync
         }
         catch (Exception ex)
         {
-            try { var tmp = Path.Combine(Path.GetTempPath(), carId + ".zip"); if (File.Exists(tmp)) File.Delete(tmp); } catch { }
+            try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
             return (false, "Install failed: " + ex.Message);
         }
     }
