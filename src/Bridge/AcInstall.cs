@@ -78,13 +78,13 @@ public static class AcInstall
         var cars = Path.Combine(ac, "content", "cars");
         var trk  = Path.Combine(ac, "content", "tracks");
         var carDirs = Directory.Exists(cars) ? Directory.GetDirectories(cars) : Array.Empty<string>();
-        int glc = carDirs.Count(c => Path.GetFileName(c).Contains("IxvaZa", StringComparison.OrdinalIgnoreCase)
-                                  || Path.GetFileName(c).Contains("IxvaZa", StringComparison.OrdinalIgnoreCase));
+        int ixvaZaCars = carDirs.Count(c => Path.GetFileName(c).Contains("IxvaZa", StringComparison.OrdinalIgnoreCase)
+                                         || Path.GetFileName(c).Contains("IxvaZa", StringComparison.OrdinalIgnoreCase));
         int tr  = Directory.Exists(trk) ? Directory.GetDirectories(trk).Length : 0;
         // The extension counts as installed only when both dwrite.dll and the extension folder
         // exist.
         bool csp = File.Exists(Path.Combine(ac, "dwrite.dll")) && Directory.Exists(Path.Combine(ac, "extension"));
-        return new Result(true, ac, carDirs.Length, glc, tr, csp ? "CSP detected" : "CSP NOT detected", csp ? CspVersion(ac) : "");
+        return new Result(true, ac, carDirs.Length, ixvaZaCars, tr, csp ? "CSP detected" : "CSP NOT detected", csp ? CspVersion(ac) : "");
     }
 
     private static string CspVersion(string ac)
