@@ -49,9 +49,9 @@ public static class Manifest
             }
             // The timestamp uses round-trip ISO 8601 in UTC.
             var doc = new { generated = DateTime.UtcNow.ToString("O"), acRoot, cars };
-            string out_ = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CalsaVia");
-            Directory.CreateDirectory(out_);
-            string path = Path.Combine(out_, "content-manifest.json");
+            string outDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CalsaVia");
+            Directory.CreateDirectory(outDir);
+            string path = Path.Combine(outDir, "content-manifest.json");
             File.WriteAllText(path, JsonSerializer.Serialize(doc, new JsonSerializerOptions { WriteIndented = true }));
             // Megabytes use 1048576 bytes each: 5242880 bytes gives "5.0". N1 follows the current
             // culture, so separators vary.
